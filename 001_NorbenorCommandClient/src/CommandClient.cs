@@ -49,7 +49,7 @@ namespace Norbenor.CommandClient{
 
 		internal CommandClientException(String _message) : this(_message, -1) {}
 
-		internal CommandClientException(String _message, int e){
+		internal CommandClientException(String _message, int e) : base(_message){
 			customMessageString = _message;
 			errno = e;
 		}

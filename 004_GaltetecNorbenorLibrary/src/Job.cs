@@ -136,7 +136,7 @@ namespace Galtetec.NorbenorLibrary
 
         public ulong ElapsedSec
         {
-            get { return ReadStats(s => s.ElapsedUSec); }
+            get { return ReadStats(s => s.ElapsedUSec / 1000000); }
         }
 
         public ulong TotalTransferredBytes

@@ -19,7 +19,7 @@ namespace Galtetec.NorbenorLibrary
 
         /// <summary>
         /// Jobs keyed by session id. An entry is added when a transfer is started or first looked
-        /// up, and removed on a Stop or Fail event for that session.
+        /// up, and removed on a SESSIONSTOP or SESSIONERROR event for that session.
         /// </summary>
         private readonly Dictionary<string, Job> _jobCache;
 
@@ -585,7 +585,7 @@ namespace Galtetec.NorbenorLibrary
         protected override void OnEvent(TransferEvent @event, SessionStats sessionStats, FileStats fileStats)
         {
             if (sessionStats != null
-                && (@event == TransferEvent.Stop || @event == TransferEvent.Fail))
+                && (@event == TransferEvent.SESSIONSTOP || @event == TransferEvent.SESSIONERROR))
                 _jobCache.Remove(sessionStats.Id);
         }
 

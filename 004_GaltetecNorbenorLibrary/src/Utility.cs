@@ -112,7 +112,7 @@ namespace Galtetec.NorbenorLibrary
 
         public static JobErrorEventArgs CreateSessionErrorEvent(SessionStats sessionStats, string eventType)
         {
-            return new JobErrorEventArgs(sessionStats.Id, sessionStats.State.ToJobState(), sessionStats.Cookie, eventType, sessionStats.ErrorCode, sessionStats.ErrorDescription);
+            return new JobErrorEventArgs(sessionStats.Id, sessionStats.State.ToJobState(), eventType, sessionStats.Cookie, sessionStats.ErrorCode, sessionStats.ErrorDescription);
         }
 
         public static JobRateModificationEventArgs CreateRateModificationEvent(SessionStats sessionStats, string eventType)
