@@ -36,6 +36,6 @@ UsePAM no
 Subsystem sftp internal-sftp
 CONFIG
 
-if ! { [ -f "$state/sshd.pid" ] && kill -0 "$(cat "$state/sshd.pid")" 2>/dev/null; }; then
+if [ "$(cat "/proc/$(cat "$state/sshd.pid" 2>/dev/null)/comm" 2>/dev/null)" != sshd ]; then
 	/usr/sbin/sshd -f "$state/sshd_config"
 fi

@@ -109,8 +109,9 @@ namespace Norbenor.Tests.CommandClientTests
                 client.disconnect();
             }
 
-            var notConnected = Assert.Throws<CommandClientException>(() => client.execInfo());
-            Assert.Equal("Cannot execute a command. Command Client not connected.", notConnected.getCommandClientErrorMessage());
+            var disconnected = Assert.Throws<CommandClientException>(() => client.execInfo());
+            Assert.Equal("Cannot execute a command. Command Client not connected.", disconnected.getCommandClientErrorMessage());
+            Assert.Throws<CommandClientException>(() => new Norbenor.CommandClient.CommandClient().execLs("/"));
         }
     }
 }
