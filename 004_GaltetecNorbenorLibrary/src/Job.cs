@@ -40,6 +40,7 @@ namespace Galtetec.NorbenorLibrary
             // Every non-zero rate reported by the SDK is fed to the tracker, which then sets the
             // resume rate.
             RateModification += OnRateModification;
+            SessionError += SetLastError;
         }
         
         internal Job(ITransferRateTracker rateTracker, JobDirection direction, Lazy<string> id, SessionStats sessionStats,
@@ -47,7 +48,6 @@ namespace Galtetec.NorbenorLibrary
             : this(rateTracker, direction, id, faspConnection)
         {
             _sessionStats = sessionStats;
-            SessionError += SetLastError;
         }
 
         public string Id

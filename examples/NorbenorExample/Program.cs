@@ -107,6 +107,11 @@ namespace NorbenorExample
                     Console.WriteLine(e.GetType().Name + ": " + e.Message);
                     return 1;
                 }
+                catch (CommandClientException e)
+                {
+                    Console.WriteLine(e.getCommandClientErrorMessage());
+                    return 1;
+                }
             }
         }
 

@@ -1,7 +1,9 @@
 // Replacement of Tamir.SharpSsh, which no package registry serves. It holds only the members
 // that Norbenor.CommandClient calls and hands the SSH work on to SSH.NET.
 using System;
+using System.Formats.Asn1;
 using System.IO;
+using System.Security.Cryptography;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
@@ -86,13 +88,22 @@ namespace Tamir.SharpSsh.jsch
 
         /// <summary>
         /// Logs in with the key file given to addIdentity and the passphrase from the user info,
-        /// else with the password. A refused login throws "Auth cancel".
+        /// else with the password. A refused login, or a key that its passphrase can't open,
+        /// throws "Auth cancel".
         /// </summary>
         public void connect()
         {
-            AuthenticationMethod method = _privateKeyFile != null
-                ? new PrivateKeyAuthenticationMethod(_user, new PrivateKeyFile(_privateKeyFile, _userInfo == null ? null : _userInfo.getPassphrase()))
-                : new PasswordAuthenticationMethod(_user, _password ?? "");
+            AuthenticationMethod method;
+            try
+            {
+                method = _privateKeyFile != null
+                    ? new PrivateKeyAuthenticationMethod(_user, new PrivateKeyFile(_privateKeyFile, _userInfo == null ? null : _userInfo.getPassphrase()))
+                    : new PasswordAuthenticationMethod(_user, _password ?? "");
+            }
+            catch (Exception e) when (e is SshException || e is CryptographicException || e is AsnContentException)
+            {
+                throw new Exception("Auth cancel", e);
+            }
             var client = new SshClient(new ConnectionInfo(_host, _port, _user, method));
             try
             {

@@ -39,6 +39,10 @@ namespace Norbenor.Tests.CommandClientTests
             Assert.NotEmpty(info.getPlatform());
             Assert.Equal(1, client.execLs(LocalServer.KeyFile).getFileCount());
             client.disconnect();
+
+            var refused = Assert.Throws<CommandClientException>(() => new Norbenor.CommandClient.CommandClient()
+                .connect(LocalServer.Host, LocalServer.User, "wrong", LocalServer.KeyFile, LocalServer.Port));
+            Assert.Equal("SSH Error: Authentication failed", refused.Message);
         }
 
         [Fact]

@@ -85,6 +85,8 @@ namespace Norbenor.Tests.NorbenorLibrary
                 var job = connection.StartSend(WriteFile(local, "file.bin", 10), local);
                 await Assert.ThrowsAsync<InvalidCredentialsNorbenorException>(() => job.WaitAsync());
                 Assert.Equal(JobState.Failed, job.State);
+                var late = await Assert.ThrowsAsync<NorbenorException>(() => job.WaitAsync());
+                Assert.Equal("Permission denied (password).", late.Message);
                 Assert.Throws<FileInfoInvalidCredentialsNorbenorException>(() => connection.ListFiles(local));
             }
         }
