@@ -139,6 +139,7 @@ namespace Norbenor.Tests.NorbenorLibrary
 
                 job.Suspend();
                 Assert.Equal(JobState.Suspended, job.State);
+                job.Priority = JobPriority.High;
                 await Task.Delay(300);
                 var held = job.TotalProgress;
                 await Task.Delay(500);
@@ -146,7 +147,6 @@ namespace Norbenor.Tests.NorbenorLibrary
                 Assert.True(held < 100);
 
                 job.Resume();
-                job.Priority = JobPriority.High;
                 job.TargetRate = 100000;
                 await job.WaitAsync();
                 Assert.Equal(JobState.Finished, job.State);
