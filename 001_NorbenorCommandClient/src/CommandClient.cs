@@ -23,8 +23,9 @@ namespace Norbenor.CommandClient{
 			this.passphrase=passphrase;
 		}
 
+		//Refuses a host key that the known hosts file doesn't hold, or that has changed
 		public bool promptYesNo(String str){
-			return true;
+			return false;
 		}
 
 		public String getPassword(){	return passwd;	}
@@ -691,6 +692,8 @@ namespace Norbenor.CommandClient{
 
 					jsch = new JSch ();
 
+					jsch.setKnownHosts (Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts"));
+
 					if (privkeyfile != null && privkeyfile.Length > 0) {
 
 						jsch.addIdentity (privkeyfile); 
@@ -736,6 +739,12 @@ namespace Norbenor.CommandClient{
 
 				} catch (Exception e) {
 
+					//Nothing stays open after a failed connect, so connect can be called again
+					this.connected = false;
+					if (session != null) {
+						session.disconnect ();
+					}
+
 					String why;
 
 					if (e.Message.Contains ("Auth cancel")) {
@@ -764,7 +773,7 @@ namespace Norbenor.CommandClient{
 
 			CmdReply msg = null;
 
-			instream.Read (len_buf, 0, 4);
+			instream.ReadExactly (len_buf, 0, 4);
 
 			int length = IPAddress.NetworkToHostOrder (BitConverter.ToInt32 (len_buf, 0));
 			
@@ -781,7 +790,8 @@ namespace Norbenor.CommandClient{
 
 			while (length>bytes_read) {
 
-				bytes_read += instream.Read (msg_buf, 5+bytes_read, length-bytes_read);
+				//Throws EndOfStreamException when the stream ends before the whole message
+				bytes_read += instream.ReadAtLeast (msg_buf.AsSpan (5+bytes_read, length-bytes_read), 1);
 			}
 
 			ByteBuffer bbuf = new ByteBuffer (msg_buf,5);
@@ -1147,7 +1157,9 @@ namespace Norbenor.CommandClient{
                 }
             }
             //Add last mount point to mount_list
-            mount_list.Add(m);
+            if(m != null){
+                mount_list.Add(m);
+            }
         }
 
         public List<MountPoint> getMounts() {

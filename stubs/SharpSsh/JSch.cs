@@ -3,7 +3,9 @@
 using System;
 using System.Formats.Asn1;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
@@ -45,15 +47,21 @@ namespace Tamir.SharpSsh.jsch
     public class JSch
     {
         private string _privateKeyFile;
+        private string _knownHostsFile;
 
         public void addIdentity(string privateKeyFile)
         {
             _privateKeyFile = privateKeyFile;
         }
 
+        public void setKnownHosts(string knownHostsFile)
+        {
+            _knownHostsFile = knownHostsFile;
+        }
+
         public Session getSession(string user, string host, int port)
         {
-            return new Session(user, host, port, _privateKeyFile);
+            return new Session(user, host, port, _privateKeyFile, _knownHostsFile);
         }
     }
 
@@ -63,15 +71,17 @@ namespace Tamir.SharpSsh.jsch
         private readonly string _host;
         private readonly int _port;
         private readonly string _privateKeyFile;
+        private readonly string _knownHostsFile;
         private string _password;
         private UserInfo _userInfo;
 
-        internal Session(string user, string host, int port, string privateKeyFile)
+        internal Session(string user, string host, int port, string privateKeyFile, string knownHostsFile)
         {
             _user = user;
             _host = host;
             _port = port;
             _privateKeyFile = privateKeyFile;
+            _knownHostsFile = knownHostsFile;
         }
 
         internal SshClient Client { get; private set; }
@@ -89,7 +99,8 @@ namespace Tamir.SharpSsh.jsch
         /// <summary>
         /// Logs in with the key file given to addIdentity and the passphrase from the user info,
         /// else with the password. A refused login, or a key that its passphrase can't open,
-        /// throws "Auth cancel".
+        /// throws "Auth cancel". A host key that the known hosts file doesn't hold for this host is
+        /// trusted only when the user info says yes to it.
         /// </summary>
         public void connect()
         {
@@ -105,6 +116,8 @@ namespace Tamir.SharpSsh.jsch
                 throw new Exception("Auth cancel", e);
             }
             var client = new SshClient(new ConnectionInfo(_host, _port, _user, method));
+            client.HostKeyReceived += (sender, e) => e.CanTrust = IsKnownHost(Convert.ToBase64String(e.HostKey))
+                || (_userInfo != null && _userInfo.promptYesNo("The host key of " + _host + " is not known: " + e.HostKeyName + " SHA256:" + e.FingerPrintSHA256 + ". Connect anyway?"));
             try
             {
                 client.Connect();
@@ -115,6 +128,27 @@ namespace Tamir.SharpSsh.jsch
                 throw new Exception("Auth cancel", e);
             }
             Client = client;
+        }
+
+        /// <summary>
+        /// Whether a line of the known hosts file (OpenSSH's format, host names plain or hashed)
+        /// holds this key for this host, written as [host]:port for a port other than 22.
+        /// </summary>
+        private bool IsKnownHost(string key)
+        {
+            if (_knownHostsFile == null || !File.Exists(_knownHostsFile)) return false;
+            var host = _port == 22 ? _host : "[" + _host + "]:" + _port;
+            return File.ReadLines(_knownHostsFile)
+                .Select(line => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+                .Any(fields => fields.Length >= 3 && fields[2] == key && fields[0].Split(',').Any(name => IsHostName(name, host)));
+        }
+
+        private static bool IsHostName(string name, string host)
+        {
+            var hashed = name.Split('|');
+            if (!name.StartsWith("|1|") || hashed.Length != 4) return name == host;
+            using (var hmac = new HMACSHA1(Convert.FromBase64String(hashed[2])))
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(host))) == hashed[3];
         }
 
         public Channel openChannel(java.String type)

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Norbenor.CommandClient;
 using Xunit;
 
@@ -29,6 +31,11 @@ namespace Norbenor.Tests.CommandClientTests
             var refused = Assert.Throws<CommandClientException>(() => new Norbenor.CommandClient.CommandClient()
                 .connect(LocalServer.Host, LocalServer.User, "wrong", LocalServer.Port));
             Assert.Equal("SSH Error: Authentication failed", refused.Message);
+
+            // known_hosts holds the server's key for 127.0.0.1 only
+            var unknownHost = Assert.Throws<CommandClientException>(() => new Norbenor.CommandClient.CommandClient()
+                .connect("localhost", LocalServer.User, LocalServer.Password, LocalServer.Port));
+            Assert.Equal("SSH Error: Unable to connect to the remote host", unknownHost.Message);
         }
 
         [Fact]
@@ -116,6 +123,62 @@ namespace Norbenor.Tests.CommandClientTests
             var disconnected = Assert.Throws<CommandClientException>(() => client.execInfo());
             Assert.Equal("Cannot execute a command. Command Client not connected.", disconnected.getCommandClientErrorMessage());
             Assert.Throws<CommandClientException>(() => new Norbenor.CommandClient.CommandClient().execLs("/"));
+        }
+
+        [Fact]
+        public async Task RepliesThatArriveInPiecesAreJoinedAndAStreamThatEndsEarlyIsAnError()
+        {
+            var client = Connect();
+            var instream = typeof(Norbenor.CommandClient.CommandClient).GetField("instream", BindingFlags.NonPublic | BindingFlags.Instance);
+            var stream = (Stream)instream.GetValue(client);
+            try
+            {
+                var info = client.execInfo().ToString();
+                instream.SetValue(client, new TrickleStream(stream, int.MaxValue));
+                Assert.Equal(info, client.execInfo().ToString());
+
+                instream.SetValue(client, new TrickleStream(stream, 10));
+                var reading = Task.Run(() => client.execInfo());
+                Assert.Same(reading, await Task.WhenAny(reading, Task.Delay(TimeSpan.FromSeconds(30))));
+                var ended = await Assert.ThrowsAsync<CommandClientInternalException>(() => reading);
+                Assert.IsType<EndOfStreamException>(ended.InnerException);
+            }
+            finally
+            {
+                client.disconnect();
+            }
+        }
+
+        /// <summary>
+        /// Hands on one byte a read, as a slow network may, and ends after the given count.
+        /// </summary>
+        private sealed class TrickleStream : Stream
+        {
+            private readonly Stream _inner;
+            private int _left;
+
+            public TrickleStream(Stream inner, int limit)
+            {
+                _inner = inner;
+                _left = limit;
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (_left == 0 || count == 0) return 0;
+                _left--;
+                return _inner.Read(buffer, offset, 1);
+            }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         }
     }
 }
