@@ -168,9 +168,8 @@ namespace NetworkAssessment.Testing
                 // OperationCanceledException from the token, counts as Cancelled rather than
                 // Failed.
                 Status = token.IsCancellationRequested ? TestStatus.Cancelled : TestStatus.Failed;
-                // Because the exception text is added to the format string, it is passed through
-                // string.Format along with the prefix.
-                SetMessageFormat("Error running " + Name + ": " + Utility.FlattenExceptionMessages(e));
+                // The exception text is an argument, so braces in it are shown as they are.
+                SetMessageFormat("Error running {0}: {1}", Name, Utility.FlattenExceptionMessages(e));
             }
         }
 

@@ -39,6 +39,11 @@ namespace Norbenor.Tests.NetworkAssessment
             Assert.Equal(TestStatus.Failed, closed.Status);
             Assert.StartsWith("Error running TCP connection test: ", _messages.Last());
             Assert.Contains("refused", _messages.Last());
+
+            var placeholder = CreateTest("127.0.0.1:{port}");
+            placeholder.Run(CancellationToken.None);
+            Assert.Equal(TestStatus.Failed, placeholder.Status);
+            Assert.StartsWith("Error running TCP connection test: The input string '{port}'", _messages.Last());
         }
 
         [Fact]
