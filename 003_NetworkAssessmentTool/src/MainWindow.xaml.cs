@@ -117,8 +117,10 @@ namespace NetworkAssessmentTool
 
         private void SaveOutput(object sender, RoutedEventArgs e)
         {
-            // Blocks starting a run while the save dialog is open; the finally always re-enables
-            // it, even if writing throws.
+            // Blocks starting a run while the save dialog is open; the finally re-enables it only
+            // if it was enabled before, even if writing throws. A run that ends meanwhile enables
+            // it itself.
+            var canStart = _viewModel.CanStart;
             _viewModel.CanStart = false;
 
             try
@@ -129,12 +131,21 @@ namespace NetworkAssessmentTool
                     // The note is added before writing, so it appears as the last line of the
                     // saved file too.
                     _viewModel.OutputMessages.Add(string.Format("Output saved to {0}.", dialog.FileName));
-                    File.WriteAllLines(dialog.FileName, _viewModel.OutputMessages);
+                    try
+                    {
+                        File.WriteAllLines(dialog.FileName, _viewModel.OutputMessages);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                    {
+                        // The file was not written, so the note gives way to the error.
+                        _viewModel.OutputMessages[_viewModel.OutputMessages.Count - 1] = string.Format("Output not saved to {0}: {1}", dialog.FileName, ex.Message);
+                    }
                 }
             }
             finally
             {
-                _viewModel.CanStart = true;
+                if (canStart)
+                    _viewModel.CanStart = true;
             }
         }
 

@@ -84,10 +84,13 @@ namespace NetworkAssessmentTool
             OutputMessages.Add($"Starting tests for {this.SelectedPackage.ProductName}");
             // _currentRunTask holds the continuation, not the test task. The "already running"
             // check and Cancel's wait therefore cover the tests and the final UI update together.
+            // The token is taken once, so a Cancel that replaces the source still reaches every
+            // test of this run.
+            var token = _tokenSource.Token;
             this._currentRunTask = Task.Factory.StartNew(() =>
             {
-                this.SelectedPackage.Tests.ToList().ForEach(test => { test.Run(_tokenSource.Token); });
-            }, _tokenSource.Token).ContinueWith((task) =>
+                this.SelectedPackage.Tests.ToList().ForEach(test => { test.Run(token); });
+            }, token).ContinueWith((task) =>
             {
                 RunDispatcherAction(() =>
                 {
