@@ -191,15 +191,18 @@ namespace Galtetec.NorbenorLibrary
         }
 
         /// <summary>
-        /// Cancels the transfer without taking the stats lock and clears any suspension, so Resume
+        /// Cancels the transfer, then clears any suspension under the stats lock, so Resume
         /// afterwards throws.
         /// </summary>
         public void Stop()
         {
             _faspConnection.CancelTransfer(Id);
-            _isSuspended = false;
-            _resumeMinRate = null;
-            _resumeTargetRate = null;
+            Lock(readLock => readLock.UpgradeForWrite(() =>
+                {
+                    _isSuspended = false;
+                    _resumeMinRate = null;
+                    _resumeTargetRate = null;
+                }));
         }
 
         public Task<IJob> WaitAsync()

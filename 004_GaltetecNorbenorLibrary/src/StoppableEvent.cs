@@ -17,6 +17,7 @@ namespace Galtetec.NorbenorLibrary
     internal sealed class StoppableEvent<TArgs> where TArgs : EventArgs
     {
         private EventHandler<StoppableEventArgs<TArgs>> _event; 
+        private bool _isStopped;
 
         public StoppableEvent(EventHandler<StoppableEventArgs<TArgs>> @event)
         {
@@ -28,9 +29,8 @@ namespace Galtetec.NorbenorLibrary
         /// </summary>
         public void StopEvent()
         {
-            // Once cleared it stays cleared. Every later raise is skipped for the life of this
-            // instance, not just the current one.
-            _event = null;
+            // Only the raise in progress is stopped; the next raise calls every handler again.
+            _isStopped = true;
         }
 
         /// <summary>
@@ -40,15 +40,19 @@ namespace Galtetec.NorbenorLibrary
         /// <param name="args"></param>
         public void Event(object sender, TArgs args)
         {
-            // A local copy is taken so that StopEvent during the call cannot null the delegate
-            // being invoked.
             var evt = _event;
             if(evt == null) return;
+            _isStopped = false;
             // Dispose clears the args and the back-reference, so handlers must not keep the args
             // after they return.
             using (var stoppableArgs = new StoppableEventArgs<TArgs>(args, this))
             {
-                evt(sender, stoppableArgs);
+                // The handlers are called one by one, so a StopEvent skips the ones after it.
+                foreach (EventHandler<StoppableEventArgs<TArgs>> handler in evt.GetInvocationList())
+                {
+                    if (_isStopped) break;
+                    handler(sender, stoppableArgs);
+                }
             }
         }
     }

@@ -12,15 +12,15 @@ namespace Galtetec.NorbenorLibrary
         private int _maxRate;
         private int _averageRate;
         private int _averageRateWeight;
+        private long _rateSum;
 
         public void NotifyRate(int rate)
         {
             lock (_syncLock)
             {
-                // The weight is incremented before the division, giving a running mean. For
-                // example, avg 10, weight 1 and rate 20 gives (10*1+20)/2 = 15. Integer division
-                // truncates.
-                _averageRate = (_averageRate * _averageRateWeight++ + rate) / _averageRateWeight;
+                // The mean of all rates so far, from their sum and count. For example, rates 10 and
+                // 20 give 30/2 = 15. Integer division truncates the mean only, never the sum.
+                _averageRate = (int)((_rateSum += rate) / ++_averageRateWeight);
                 _maxRate = rate > _maxRate ? rate : _maxRate;
             }
 
