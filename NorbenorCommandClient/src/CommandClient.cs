@@ -777,8 +777,8 @@ namespace Norbenor.CommandClient{
 
 			int length = IPAddress.NetworkToHostOrder (BitConverter.ToInt32 (len_buf, 0));
 			
-			//Create byte array according to reported message length plus 5 (4 length bytes plus the message type byte) 
-			byte[] msg_buf = new byte[length+5];
+			//Create byte array according to reported message length plus the header (4 length bytes plus the message type byte) 
+			byte[] msg_buf = new byte[length+cmd_header_len];
 
 			//Prepend the message type to the byte array
 			msg_buf.SetValue(type,0);
@@ -791,10 +791,10 @@ namespace Norbenor.CommandClient{
 			while (length>bytes_read) {
 
 				//Throws EndOfStreamException when the stream ends before the whole message
-				bytes_read += instream.ReadAtLeast (msg_buf.AsSpan (5+bytes_read, length-bytes_read), 1);
+				bytes_read += instream.ReadAtLeast (msg_buf.AsSpan (cmd_header_len+bytes_read, length-bytes_read), 1);
 			}
 
-			ByteBuffer bbuf = new ByteBuffer (msg_buf,5);
+			ByteBuffer bbuf = new ByteBuffer (msg_buf,cmd_header_len);
 
 			switch (type) {
 
@@ -813,8 +813,7 @@ namespace Norbenor.CommandClient{
 
 				case CmdRpyError:
 
-					CommandClientException ce = parseErrorMsg (bbuf);
-					throw ce;
+					throw parseErrorMsg (bbuf);
 
 				case CmdRpyInfo:
 					msg = new CmdReplyInfo ();
@@ -862,8 +861,7 @@ namespace Norbenor.CommandClient{
 				}
 			}
 
-			CommandClientException e = new CommandClientException (errstr, errno); 
-			return e;
+			return new CommandClientException (errstr, errno);
 		}
 
 		private static void checkArg(String arg) {
@@ -877,21 +875,18 @@ namespace Norbenor.CommandClient{
 		public CmdReplyFile execLs(String path) {
 			
 			checkArg (path);
-			CmdReply ls = exec ("as_ls", path);
-			return (CmdReplyFile)ls;
+			return (CmdReplyFile)exec ("as_ls", path);
 		}
 
 		public CmdReplySize execDu(String path) {
 
 			checkArg (path);
-			CmdReply du = exec ("as_du", path);
-			return (CmdReplySize)du;
+			return (CmdReplySize)exec ("as_du", path);
 		}
 
 		public CmdReplyInfo execInfo() {
 
-			CmdReply info = exec ("as_info", "");
-			return (CmdReplyInfo)info;
+			return (CmdReplyInfo)exec ("as_info", "");
 		}
 
 		public String execMd5sum(String path) {
@@ -902,8 +897,7 @@ namespace Norbenor.CommandClient{
 		}
 
 		public CmdReplyMounts execDf() {
-			CmdReply df = exec ("as_df", "");
-			return (CmdReplyMounts)df;
+			return (CmdReplyMounts)exec ("as_df", "");
 		}
 
 		public void execCp(String src, String dest) {
