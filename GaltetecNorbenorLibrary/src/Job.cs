@@ -9,7 +9,7 @@ namespace Galtetec.NorbenorLibrary
     /// One transfer session. All stats access goes through the inherited lock, and SessionStats is
     /// replaced wholesale on every SDK event.
     /// </summary>
-    public class Job : NorbenorEventContainer, IJob, INorbenorEventContainer
+    public class Job : NorbenorEventContainer, IJob
     {
         private const long DEFAULT_MIN_RATE = 0; // kbps
         private const long DEFAULT_TARGET_RATE = 10000; // kbps

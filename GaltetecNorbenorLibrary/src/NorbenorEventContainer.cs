@@ -70,18 +70,16 @@ namespace Galtetec.NorbenorLibrary
         private void RaiseEvent<TArgs>(EventHandler<TArgs> @event, TArgs eventArgs)
             where TArgs : JobEventArgs
         {
-            var args = eventArgs;
-            // Delegates are copied to locals so an unsubscribe on another thread between the null
-            // check and the call cannot cause a NullReferenceException.
+            // JobEvent is copied to a local so an unsubscribe on another thread between the null
+            // check and the call cannot cause a NullReferenceException; @event is already a copy.
             var allJobEvent = JobEvent;
             if (allJobEvent != null)
             {
                 allJobEvent(this, eventArgs);
             }
-            var jobEvent = @event;
-            if (jobEvent != null)
+            if (@event != null)
             {
-                jobEvent(this, args);
+                @event(this, eventArgs);
             }
         }
         
