@@ -91,7 +91,7 @@ namespace NetworkAssessmentTool
         /// </summary>
         private void TryAutomateOutputBox()
         {
-            var peer = (ListViewAutomationPeer)UIElementAutomationPeer.CreatePeerForElement(OutputView);
+            var peer = UIElementAutomationPeer.CreatePeerForElement(OutputView);
             var scrollProvider =
                 peer.GetPattern(PatternInterface.Scroll) as IScrollProvider;
             if (scrollProvider == null || !scrollProvider.VerticallyScrollable) return;
